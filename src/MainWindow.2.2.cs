@@ -64,14 +64,14 @@ namespace TelriVex.Windows
          Button buy=PrimaryButton("Купить");buy.Margin=new Thickness(0,12,0,0);buy.IsEnabled=available;
          // The handler reads the selection at click time; selecting a row also re-renders, so the
          // button is rebuilt anyway.
-         buy.Click+=async(_,__)=>await BuyTrafficAsync(_selectedTrafficPlanId);panel.Children.Add(buy);
+         buy.Click+=async(_,__)=>await CreatePaymentAsync(_selectedTrafficPlanId);panel.Children.Add(buy);
          SubscriptionPlan selected=TrafficPlans.FirstOrDefault(item=>item.Id==_selectedTrafficPlanId);
          // The bonus button appears only when the current selection matches a known package and
          // the balance is positive, so a stale or empty selection hides it.
          if(available&&selected!=null&&_store.State.User.BonusBalanceRUB>0)
          {
           Button bonus=PrimaryButton("Оплатить бонусами");bonus.Margin=new Thickness(0,8,0,0);
-          bonus.Click+=async(_,__)=>await PayTrafficWithBonusAsync(_selectedTrafficPlanId);panel.Children.Add(bonus);
+          bonus.Click+=async(_,__)=>await PayWithBonusAsync(_selectedTrafficPlanId);panel.Children.Add(bonus);
          }
          return MobileCard(panel,15);
         }
@@ -179,58 +179,6 @@ namespace TelriVex.Windows
         {
          // Nothing is added while the message is empty, which the refresh clears at its start.
          if(!string.IsNullOrEmpty(_serverRefreshMessage))body.Children.Add(Notice(_serverRefreshMessage,_serverRefreshFailed));
-        }
-        private async Task RefreshServersFromUiAsync()
-        {
-         // The running flag blocks re-entry from repeated clicks, and the header refresh button is
-         // disabled while it is set; the first Render shows that disabled state before the await.
-         if(_serverRefreshRunning)return;_serverRefreshRunning=true;_serverRefreshMessage=string.Empty;_serverRefreshFailed=false;Render();
-         // An empty or null result means the refresh succeeded; any other string is the fallback
-         // version shown to the user, so reloadStore is always equal to that success test here.
-         string latest=await RefreshLatestServersAtStartupAsync();bool reloadStore=string.IsNullOrEmpty(latest);
-         // The result is applied through the Dispatcher so the flag, message and re-render run on
-         // the UI thread even if the awaited refresh resumes elsewhere.
-         await Dispatcher.InvokeAsync(()=>
-         {
-          // The flag is cleared before Render so the refresh button comes back enabled in the same
-          // pass that shows the message.
-          _serverRefreshRunning=false;
-          if(string.IsNullOrEmpty(latest))
-          {
-           if(reloadStore)_store.Reload();
-           _serverRefreshMessage="Список серверов обновлён";_serverRefreshFailed=false;
-          }
-          else{_serverRefreshMessage="Актуальный список серверов временно недоступен. Используем последнюю версию: "+latest;_serverRefreshFailed=true;}
-          Render();
-         });
-        }
-        private async Task CheckUpdatesAsync()
-        {
-         try{
-          UpdateResult r=await UpdateService.CheckAndPrepareAsync(Version);
-          // Only the available-update key gets a composed message that includes the version,
-          // falling back to "unknown" when none is given; every other key goes through
-          // localisation.
-          string message=r.MessageKey=="update.available" ? "Доступно обновление до версии "+(string.IsNullOrWhiteSpace(r.LatestVersion)?"неизвестной":r.LatestVersion)+". Нажмите «Обновить» на начальном экране.":LocalizationStore.Text(r.MessageKey);
-          MessageBox.Show(message,"TelriVex VPN",MessageBoxButton.OK,MessageBoxImage.Information);
-         }
-         catch(Exception ex)
-         {
-          AppLog.Write(ex);
-          MessageBox.Show("Не удалось проверить обновление. Подробности в журнале приложения.","TelriVex VPN",MessageBoxButton.OK,MessageBoxImage.Warning);
-         }
-        }
-        private async Task LogoutAsync()
-        {
-         MessageBoxResult result=MessageBox.Show("Устройство будет отвязано от аккаунта TelriVex, а локальная копия профиля будет удалена на этом компьютере.","Выйти из аккаунта",MessageBoxButton.OKCancel,MessageBoxImage.Question);
-         // Anything other than OK, including closing the dialog, cancels logout.
-         if(result!=MessageBoxResult.OK)return;
-         // A failed server logout is only logged; local sign-out still goes ahead so the user is
-         // never left signed in on this machine.
-         try{await _backend.LogoutAsync();}catch(Exception ex){AppLog.Write(ex);}
-         // The shell is rebuilt after the local state is cleared so it reflects the signed-out
-         // state.
-         _store.SignOutLocally();BuildShell();Render();
         }
         private UIElement MainHeader(string title,bool back,Func<Task> rightAction)
         {

@@ -154,7 +154,7 @@ namespace TelriVex.Windows
 
         private async void OnTelegramLinkClick()
         {
-            await StartTelegramLinkAsync();
+            await BeginTelegramLinkAsync();
         }
 
         private async void OnStartTrialClick()
@@ -164,7 +164,7 @@ namespace TelriVex.Windows
 
         private async void OnPayClick()
         {
-            await PayAsync(_selectedPlanId);
+            await CreatePaymentAsync(_selectedPlanId);
         }
 
         private async void OnPayWithBonusClick()

@@ -157,26 +157,6 @@ internal sealed partial class MainWindow : Window
         try { CaptureLiveTrafficUsage(); await _vpn.StopAsync(); CaptureLiveTrafficUsage(); _store.Save(); } catch (Exception error) { _notice = error.Message; Render(); }
     }
 
-    private async Task SelectServerAsync(ServerProfile server)
-    {
-        _store.SelectServer(server.Id);
-        // The VPN restarts only while connected to a different server; otherwise only the
-        // selection is stored.
-        if (_vpn.State == VpnState.Connected && _vpn.ActiveServerId != server.Id)
-        {
-            try
-            {
-                CaptureLiveTrafficUsage();
-                await _vpn.StartAsync(server);
-            }
-            catch (Exception error)
-            {
-                _notice = error.Message;
-            }
-        }
-        Render();
-    }
-
     private async void OnRestorePurchasesClick(object sender, RoutedEventArgs args)
     {
         await RestorePurchasesAsync();
@@ -189,7 +169,7 @@ internal sealed partial class MainWindow : Window
 
     private async void OnLinkTelegramClick(object sender, RoutedEventArgs args)
     {
-        await StartTelegramLinkAsync();
+        await BeginTelegramLinkAsync();
     }
 
     private async void OnStartTrialClick(object sender, RoutedEventArgs args)
@@ -199,6 +179,6 @@ internal sealed partial class MainWindow : Window
 
     private async void OnPayClick(object sender, RoutedEventArgs args)
     {
-        await PayAsync(_selectedPlanId);
+        await CreatePaymentAsync(_selectedPlanId);
     }
 }

@@ -56,7 +56,7 @@ namespace TelriVex.Windows
                 _store.State.PendingPaymentCreatedUtc = DateTime.UtcNow;
                 _store.RecordPayment(payment.OrderId, planId, payment.Status);
                 _store.Save();
-                _screen = IsTrafficPayment(planId) ? AppScreen.Traffic : AppScreen.Plan;
+                _screen = IsTrafficPayment(planId) ? AppScreen.Traffic : AppScreen.PlanDetails;
                 _notice = "Страница оплаты открыта. Статус обновится автоматически.";
                 BuildShell();
                 Render();
@@ -172,7 +172,7 @@ namespace TelriVex.Windows
                 // store.
                 _store.State.PendingBonusRequests.Remove(planId);
                 _store.UpdateUser(user);
-                _screen = IsTrafficPayment(planId) ? AppScreen.Traffic : AppScreen.Plan;
+                _screen = IsTrafficPayment(planId) ? AppScreen.Traffic : AppScreen.PlanDetails;
                 _notice = "Бонусы списаны, покупка активирована.";
             }
             catch (Exception exception)

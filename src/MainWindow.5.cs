@@ -174,7 +174,7 @@ namespace TelriVex.Windows
         /// Polls the saved order up to 90 times with 2-second pauses, stopping early when the app
         /// exits; if attempts run out, the pending order stays stored for another call.
         /// </summary>
-        private async void ContinuePendingPayment()
+        private async void StartPendingPaymentRefresh()
         {
             if (_previewMode || _paymentPollingRunning || string.IsNullOrWhiteSpace(_store.Token) || string.IsNullOrWhiteSpace(_store.State.PendingPaymentOrderId)) return;
             _paymentPollingRunning = true;

@@ -14,22 +14,10 @@ namespace TelriVex.Windows
 {
     internal sealed partial class MainWindow : Window
     {
-        private async Task<PurchaseRestoreResult> RestorePurchasesAsync()
-        {
-            PurchaseRestoreResult result = await _api.RestorePurchasesAsync(_store.Token);
-            // A null User leaves the stored profile untouched, and the result is returned either
-            // way so the caller can inspect it.
-            if (result.User != null)
-            {
-                MergeAccountTraffic(result.User);
-                _store.UpdateUser(result.User);
-            }
-            return result;
-        }
 
         private async void PayButton_Click(object sender, RoutedEventArgs e)
         {
-            await PayAsync(_selectedTrafficPlanId);
+            await CreatePaymentAsync(_selectedTrafficPlanId);
         }
 
         private async void PayWithBonusButton_Click(object sender, RoutedEventArgs e)

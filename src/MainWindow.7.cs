@@ -64,23 +64,5 @@ namespace TelriVex.Windows
                 MessageBox.Show(exception.Message, "Обновления", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
-
-        private async Task LogoutAsync()
-        {
-            // Anything but Yes leaves the session untouched.
-            if (MessageBox.Show("Отключить VPN и выйти из аккаунта на этом компьютере? Подписка, ГБ и бонусы сохранятся. Для нового входа потребуется Telegram или код из письма.", "TelriVex", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-            // Usage is captured before the tunnel stops, while live counters still exist; the VPN
-            // stops before the server logout so no tunnel outlives the session.
-            CaptureLiveTrafficUsage();
-            await _vpn.StopAsync();
-            await _api.LogoutAsync(_store.Token);
-            _store.ClearSession();
-            // Local traffic state is reset to zero so the next account does not inherit this one's
-            // usage.
-            _trafficUsageTracker.ResetToServerTotal(0);
-            _screen = AppScreen.Home;
-            BuildShell();
-            Render();
-        }
     }
 }

@@ -78,7 +78,7 @@ namespace TelriVex.Windows
                         // outcome is kept even if clearing ends the retries.
                         this._store.RecordPayment(orderId, planId, "SUCCESS");
                         this.ClearPendingPayment(orderId);
-                        this._screen = (MainWindow.IsTrafficPayment(planId) ? AppScreen.TrafficShop : AppScreen.Subscription);
+                        this._screen = (MainWindow.IsTrafficPayment(planId) ? AppScreen.Traffic : AppScreen.Subscription);
                         this._notice = (MainWindow.IsTrafficPayment(planId) ? "Оплата прошла успешно. Пакет трафика активирован." : "Оплата прошла успешно. Подписка активирована.");
                         this.BuildShell();
                         this.Render();
@@ -88,7 +88,7 @@ namespace TelriVex.Windows
                     {
                         this._store.RecordPayment(orderId, planId, payment.Status);
                         this.ClearPendingPayment(orderId);
-                        this._screen = (MainWindow.IsTrafficPayment(planId) ? AppScreen.TrafficShop : AppScreen.Subscription);
+                        this._screen = (MainWindow.IsTrafficPayment(planId) ? AppScreen.Traffic : AppScreen.Subscription);
                         this._notice = "Платёж отменён или не завершён.";
                         this.BuildShell();
                         this.Render();
@@ -111,7 +111,7 @@ namespace TelriVex.Windows
             try
             {
                 PurchaseRestoreResult result = await this.RestorePurchasesCoreAsync();
-                this._screen = MainWindow.AppScreen.Subscription;
+                this._screen = AppScreen.Subscription;
                 // An active subscription takes priority over a pending sync flag when the notice
                 // is chosen.
                 if (result.User != null && result.User.SubscriptionActive)
@@ -157,7 +157,7 @@ namespace TelriVex.Windows
         /// </summary>
         private async void PaySelectedTrafficPlan()
         {
-            await this.PayAsync(this._selectedTrafficPlanId);
+            await this.CreatePaymentAsync(this._selectedTrafficPlanId);
         }
 
         private async void PaySelectedTrafficPlanWithBonus()
