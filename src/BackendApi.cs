@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -13,7 +14,11 @@ namespace TelriVex.Windows
 {
     internal sealed class BackendApi
     {
-        private static readonly string[] BaseUrls = new[] { "https://api.vpn-backend.example", "https://vpn-backend.example" };
+        /// <summary>
+        /// TELRIVEX_API_URL, read like TELRIVEX_DATA_DIR, replaces the published origins with its
+        /// own comma-separated list, tried in the same order.
+        /// </summary>
+        private readonly string[] BaseUrls = ResolveBaseUrls();
         private static readonly ServerProfile[] BuiltInServers = new[]
         {
             new ServerProfile
@@ -50,10 +55,19 @@ namespace TelriVex.Windows
         /// Starts on the first URL and is updated after every successful response, so later calls
         /// prefer whichever origin last worked.
         /// </summary>
-        private string _activeBaseUrl = BaseUrls[0];
+        private string _activeBaseUrl;
+
+        private static string[] ResolveBaseUrls()
+        {
+            string configured = Environment.GetEnvironmentVariable("TELRIVEX_API_URL");
+            return string.IsNullOrWhiteSpace(configured)
+                ? new[] { "https://api.vpn-backend.example", "https://vpn-backend.example" }
+                : configured.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(url => url.Trim().TrimEnd('/')).ToArray();
+        }
 
         public BackendApi()
         {
+            _activeBaseUrl = BaseUrls[0];
             // Sets the process-wide setting to TLS 1.2 only. .NET Framework 4.5 does not enable
             // TLS 1.2 by default.
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
