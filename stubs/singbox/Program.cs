@@ -80,7 +80,7 @@ namespace TelriVex.Stubs
                     if (secret.Length > 0 && Header(request, "Authorization") != "Bearer " + secret) { Reply(stream, "401 Unauthorized"); return; }
                     if ((key = Header(request, "Sec-WebSocket-Key")).Length == 0) { Reply(stream, "400 Bad Request"); return; }
                     string accept;
-                    using (var sha = SHA1.Create()) accept = Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC11B65")));
+                    using (var sha = SHA1.Create()) accept = Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
                     Write(stream, "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
                     while (true)
                     {
