@@ -290,8 +290,8 @@ namespace TelriVex.Windows
 
         private void OpenUnifiedAuth(string method)
         {
-            // An existing user means linking to the current account, otherwise it is a sign-in.
-            var linking = _store.State.User != null;
+            // An existing session means linking to the current account, otherwise it is a sign-in.
+            var linking = !string.IsNullOrEmpty(_store.Token);
             // The session at dialog open is kept, so a link is never completed for a different
             // account.
             var originSession = _store.Token;

@@ -209,7 +209,7 @@ namespace TelriVex.Stubs
             }
             else
             {
-                account = Accounts.Values.FirstOrDefault(item => request.Method == "email" ? item.Email == request.Value : item.TelegramUsername == request.Value) ?? NewAccount();
+                account = (request.Value.Length == 0 ? null : Accounts.Values.FirstOrDefault(item => request.Method == "email" ? item.Email == request.Value : item.TelegramUsername == request.Value)) ?? NewAccount();
             }
             if (request.Method == "email") account.Email = request.Value;
             else account.TelegramUsername = request.Value;
