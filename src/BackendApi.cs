@@ -541,8 +541,11 @@ namespace TelriVex.Windows
                             }
                             catch
                             {
-                                // A non-JSON body, such as a proxy error page, is read as an empty
-                                // object, so the status-based default message is used instead.
+                                // A non-JSON success body, such as an intercepting proxy page, is
+                                // no answer and fails like a network error below. On an error
+                                // status it is read as an empty object, so the status-based
+                                // default message is used instead.
+                                if (response.IsSuccessStatusCode) throw;
                                 dictionaryValue = new Dictionary<string, object>();
                             }
 

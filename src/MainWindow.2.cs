@@ -84,92 +84,112 @@ namespace TelriVex.Windows
             bool approved = false;
             action.Click += async (sender, args) =>
             {
-                if (method == "email")
+                // A failed request, a rejected code or an unconfirmed Telegram sign-in is shown
+                // in the dialog, which stays open for another try.
+                try
                 {
-                    // The address is validated only while secret is empty. After that, email keeps
-                    // the value normalized on the first step, and the box is read only as the
-                    // code.
-                    if (secret == string.Empty && !TryNormalizeEmail(input.Text, out email))
+                    if (method == "email")
                     {
-                        ShowInlineFormError("auth", "Введите корректный адрес электронной почты.");
-                        errorLabel.Text = "Введите корректный адрес электронной почты.";
-                        return;
-                    }
-                    if (secret == string.Empty)
-                    {
-                        // The server answers with a secret that must be returned together with the
-                        // code on confirmation, plus a debug flag.
-                        JsonObject result = await _store.Api.RequestEmailCode(email);
-                        bool debug = Convert.ToBoolean(result["debug"]);
-                        secret = Convert.ToString(result["secret"]);
-                        // In debug mode the box is prefilled so the next click can confirm at
-                        // once. Otherwise it is cleared so the address left in the box is not read
-                        // as the code.
-                        input.Text = debug ? "123456" : string.Empty;
-                        action.Content = "Подтвердить";
-                        note.Text = debug
-                            ? "Включен тестовый режим: код подставлен автоматически."
-                            : "Код отправлен на почту. Проверьте входящие и папку «Спам».";
-                        // Returning leaves the dialog open and waiting for the second click.
-                        return;
-                    }
-                    // The whole input must be exactly six digits. For example, "12345" or "123
-                    // 456" is rejected with a hint and the dialog stays open. A null text is
-                    // treated as empty and also fails.
-                    if (!System.Text.RegularExpressions.Regex.IsMatch(input.Text ?? string.Empty, "^\\d{6}$")) { note.Text = "Введите шестизначный код из письма."; return; }
-                    string code = input.Text;
-                    // Confirmation runs before either branch. If it throws, the linking or sign-in
-                    // steps below are skipped and the dialog stays open.
-                    await _store.Api.ConfirmEmailCode(email, code, secret);
-                    if (linking)
-                    {
-                        // The code and the captured origin session are sent together so the
-                        // address is merged into the account that opened the dialog.
-                        JsonObject data = await _store.Api.LinkEmailToAccount(email, code, originSession);
-                        // The same response is parsed twice: once to apply it, and once below to
-                        // build the message text.
-                        ApplyPurchaseRestoreResult(ParsePurchaseRestoreResult(data));
-                        _store.SaveProfileSnapshot();
-                        RememberActivatedPreview();
-                        note.Text = PurchaseRestoreDescription(ParsePurchaseRestoreResult(data));
+                        // The address is validated only while secret is empty. After that, email keeps
+                        // the value normalized on the first step, and the box is read only as the
+                        // code.
+                        if (secret == string.Empty && !TryNormalizeEmail(input.Text, out email))
+                        {
+                            ShowInlineFormError("auth", "Введите корректный адрес электронной почты.");
+                            errorLabel.Text = "Введите корректный адрес электронной почты.";
+                            return;
+                        }
+                        if (secret == string.Empty)
+                        {
+                            // The server answers with a secret that must be returned together with the
+                            // code on confirmation, plus a debug flag.
+                            JsonObject result = await _store.Api.RequestEmailCode(email);
+                            bool debug = Convert.ToBoolean(result["debug"]);
+                            secret = Convert.ToString(result["secret"]);
+                            // In debug mode the box is prefilled so the next click can confirm at
+                            // once. Otherwise it is cleared so the address left in the box is not read
+                            // as the code.
+                            input.Text = debug ? "123456" : string.Empty;
+                            action.Content = "Подтвердить";
+                            note.Text = debug
+                                ? "Включен тестовый режим: код подставлен автоматически."
+                                : "Код отправлен на почту. Проверьте входящие и папку «Спам».";
+                            // Returning leaves the dialog open and waiting for the second click.
+                            return;
+                        }
+                        // The whole input must be exactly six digits. For example, "12345" or "123
+                        // 456" is rejected with a hint and the dialog stays open. A null text is
+                        // treated as empty and also fails.
+                        if (!System.Text.RegularExpressions.Regex.IsMatch(input.Text ?? string.Empty, "^\\d{6}$")) { note.Text = "Введите шестизначный код из письма."; return; }
+                        string code = input.Text;
+                        // Confirmation runs before either branch. If it throws, the linking or sign-in
+                        // steps below are skipped and the dialog stays open.
+                        await _store.Api.ConfirmEmailCode(email, code, secret);
+                        if (linking)
+                        {
+                            // The code and the captured origin session are sent together so the
+                            // address is merged into the account that opened the dialog.
+                            JsonObject data = await _store.Api.LinkEmailToAccount(email, code, originSession);
+                            // The same response is parsed twice: once to apply it, and once below to
+                            // build the message text.
+                            ApplyPurchaseRestoreResult(ParsePurchaseRestoreResult(data));
+                            _store.SaveProfileSnapshot();
+                            RememberActivatedPreview();
+                            note.Text = PurchaseRestoreDescription(ParsePurchaseRestoreResult(data));
+                        }
+                        else
+                        {
+                            await _store.SignInWithEmailAsync(email, code);
+                            _store.DismissSignInWelcome();
+                            SubscribePendingPlan();
+                            note.Text = "Вход выполнен на этом устройстве.";
+                        }
+                        dialog.Close();
                     }
                     else
                     {
-                        await _store.SignInWithEmailAsync(email, code);
-                        _store.DismissSignInWelcome();
-                        SubscribePendingPlan();
-                        note.Text = "Вход выполнен на этом устройстве.";
+                        // First click: starts the Telegram request, opens its URL and keeps the
+                        // returned secret for the check made on the next click.
+                        if (!approved)
+                        {
+                            JsonObject link = await _store.Api.StartTelegramAuth();
+                            OpenUrl(Convert.ToString(link["url"]));
+                            secret = Convert.ToString(link["secret"]);
+                            approved = true;
+                            action.Content = linking ? "Проверить привязку" : "Проверить вход";
+                            note.Text = "После подтверждения в Telegram нажмите кнопку проверки.";
+                            return;
+                        }
+                        // Second click: linking completes the request against the captured origin
+                        // session and applies the result, while sign-in turns the secret into a
+                        // session on this device.
+                        if (linking)
+                        {
+                            PurchaseRestoreResult linked = ParsePurchaseRestoreResult(await _store.Api.CompleteTelegramAuth(secret, originSession));
+                            // "link_required" means the request is not confirmed yet: nothing is
+                            // applied and the dialog stays open for another check.
+                            if (string.Equals(linked.Status, "link_required", StringComparison.OrdinalIgnoreCase))
+                            {
+                                note.Text = "Подтвердите запрос в Telegram, затем нажмите кнопку проверки еще раз.";
+                                return;
+                            }
+                            ApplyPurchaseRestoreResult(linked);
+                        }
+                        else
+                        {
+                            await _store.SignInWithTelegramAsync(secret);
+                            _store.DismissSignInWelcome();
+                        }
+                        // After linking the profile snapshot is saved, and after sign-in
+                        // SubscribePendingPlan runs. In both cases the dialog then closes.
+                        if (linking) _store.SaveProfileSnapshot();
+                        else SubscribePendingPlan();
+                        dialog.Close();
                     }
-                    dialog.Close();
                 }
-                else
+                catch (Exception error)
                 {
-                    // First click: starts the Telegram request, opens its URL and keeps the
-                    // returned secret for the check made on the next click.
-                    if (!approved)
-                    {
-                        JsonObject link = await _store.Api.StartTelegramAuth();
-                        OpenUrl(Convert.ToString(link["url"]));
-                        secret = Convert.ToString(link["secret"]);
-                        approved = true;
-                        action.Content = linking ? "Проверить привязку" : "Проверить вход";
-                        note.Text = "После подтверждения в Telegram нажмите кнопку проверки.";
-                        return;
-                    }
-                    // Second click: linking completes the request against the captured origin
-                    // session and applies the result, while sign-in turns the secret into a
-                    // session on this device.
-                    if (linking) ApplyPurchaseRestoreResult(ParsePurchaseRestoreResult(await _store.Api.CompleteTelegramAuth(secret, originSession)));
-                    else
-                    {
-                        await _store.SignInWithTelegramAsync(secret);
-                        _store.DismissSignInWelcome();
-                    }
-                    // After linking the profile snapshot is saved, and after sign-in
-                    // SubscribePendingPlan runs. In both cases the dialog then closes.
-                    if (linking) _store.SaveProfileSnapshot();
-                    else SubscribePendingPlan();
-                    dialog.Close();
+                    errorLabel.Text = _store.Api.UserMessage(error, "Не удалось выполнить запрос. Повторите попытку.");
                 }
             };
             dialog.Content = panel;

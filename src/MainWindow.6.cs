@@ -94,10 +94,11 @@ namespace TelriVex.Windows
             {
                 return;
             }
-            // If any awaited step throws, the later steps are skipped and the stored session is
-            // kept.
+            // A VPN service that cannot stop the tunnel does not keep the session: its error is
+            // shown and the sign-out on this computer still goes on. The logout call never throws.
             CaptureLiveTrafficUsage();
-            await _vpn.StopAsync();
+            try { await _vpn.StopAsync(); }
+            catch (Exception ex) { MessageBox.Show(ex.Message, "TelriVex", MessageBoxButton.OK, MessageBoxImage.Warning); }
             await _api.LogoutAsync(_store.Token);
             _store.ClearSession();
             _trafficUsageTracker.ResetToServerTotal(0L);

@@ -155,6 +155,7 @@ internal sealed partial class MainWindow : Window
         await _store.Api.RefreshProfileAsync();
         OpenUrl("https://telrivex.example/account/service");
         _notice = started ? "Пробный период подготовлен. Остались только последние шаги." : "Пробный период уже был использован.";
+        Render();
     }
 
     /// <summary>
@@ -353,7 +354,7 @@ internal sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Polls a saved pending order until it resolves. A failed check retries every 6 seconds, but
+    /// Polls a saved pending order until it resolves. A failed or still-pending check retries every 6 seconds, but
     /// only while an order id is still stored and it is under 30 minutes old. The method calls
     /// itself again without awaiting, so each failed round starts a new check rather than looping.
     /// </summary>
@@ -374,6 +375,8 @@ internal sealed partial class MainWindow : Window
                 _notice = active ? "Платеж подтвержден. Подписка активна." : "Платеж подтвержден.";
                 _store.Save();
             }
+            // A still-pending order goes to the retry below.
+            else throw new InvalidOperationException("Платеж еще не подтвержден.");
             // On the subscription screen only the content is rebuilt. Elsewhere a full render
             // runs, so the notice shows.
             if (Screen != AppScreen.Subscription) Render(); else RebuildOnly();

@@ -76,16 +76,16 @@ namespace TelriVex.Windows
             // globe.
             string marker = ((server == null ? String.Empty : server.Id) + " " + (server == null ? String.Empty : server.Country) + " " + (server == null ? String.Empty : server.Title)).ToLowerInvariant();
             Canvas flag = new Canvas { Width = 38, Height = 30, Background = Brushes.White, Clip = new RectangleGeometry(new Rect(0, 0, 38, 30), 5, 5) };
-            // Matching is by plain substring over id, country and title, checked in this order;
-            // short keys like "de" or "fi" can match inside other words, so the first matching
-            // branch wins.
-            if (ContainsAny(marker, "nl", "nether", "нидер"))
+            // Matching runs over id, country and title, checked in this order: the two-letter
+            // codes only as whole words, so "de" in "sweden" or "nl" in "finland" does not count;
+            // the longer keys by plain substring. The first matching branch wins.
+            if (System.Text.RegularExpressions.Regex.IsMatch(marker, "\\bnl\\b") || ContainsAny(marker, "nether", "нидер"))
             {
                 AddRect(flag, "#AE1C28", 0, 0, 38, 10);
                 AddRect(flag, "#FFFFFF", 0, 10, 38, 10);
                 AddRect(flag, "#21468B", 0, 20, 38, 10);
             }
-            else if (ContainsAny(marker, "fi", "fin", "фин"))
+            else if (System.Text.RegularExpressions.Regex.IsMatch(marker, "\\bfi\\b") || ContainsAny(marker, "fin", "фин"))
             {
                 // Cross offset to the left: vertical bar at x 11..17 of 38, horizontal bar at y
                 // 12..18 of 30.
@@ -93,7 +93,7 @@ namespace TelriVex.Windows
                 AddRect(flag, "#003580", 0, 12, 38, 6);
                 AddRect(flag, "#003580", 11, 0, 6, 30);
             }
-            else if (ContainsAny(marker, "de", "germ", "герм"))
+            else if (System.Text.RegularExpressions.Regex.IsMatch(marker, "\\bde\\b") || ContainsAny(marker, "germ", "герм"))
             {
                 AddRect(flag, "#111111", 0, 0, 38, 10);
                 AddRect(flag, "#DD0000", 0, 10, 38, 10);

@@ -87,21 +87,22 @@ namespace TelriVex.Windows
                 Background = Brushes.White,
                 Clip = new RectangleGeometry(new Rect(0, 0, 38, 30), 5, 5)
             };
-            // Branches are tried in order and match by substring, so text containing several
-            // candidates takes the first: an id of "nl" wins even if the title contains "fin".
-            if (ContainsAny(text, "nl", "nether", "нидер"))
+            // Branches are tried in order and match two-letter codes as whole words and longer
+            // keys by substring, so text containing several candidates takes the first: an id of
+            // "nl" wins even if the title contains "fin".
+            if (System.Text.RegularExpressions.Regex.IsMatch(text, "\\bnl\\b") || ContainsAny(text, "nether", "нидер"))
             {
                 AddRect(canvas, "#AE1C28", 0, 0, 38, 10);
                 AddRect(canvas, "#FFFFFF", 0, 10, 38, 10);
                 AddRect(canvas, "#21468B", 0, 20, 38, 10);
             }
-            else if (ContainsAny(text, "fi", "fin", "фин"))
+            else if (System.Text.RegularExpressions.Regex.IsMatch(text, "\\bfi\\b") || ContainsAny(text, "fin", "фин"))
             {
                 AddRect(canvas, "#FFFFFF", 0, 0, 38, 30);
                 AddRect(canvas, "#003580", 0, 12, 38, 6);
                 AddRect(canvas, "#003580", 11, 0, 6, 30);
             }
-            else if (ContainsAny(text, "de", "germ", "герм"))
+            else if (System.Text.RegularExpressions.Regex.IsMatch(text, "\\bde\\b") || ContainsAny(text, "germ", "герм"))
             {
                 AddRect(canvas, "#111111", 0, 0, 38, 10);
                 AddRect(canvas, "#DD0000", 0, 10, 38, 10);

@@ -149,7 +149,7 @@ namespace TelriVex.Windows
                 "uuid", RequireUser(uri, "UUID"));
             PutIfPresent(outbound, "flow", Query(uri, "flow"));
             PutIfPresent(outbound, "packet_encoding", Query(uri, "packetEncoding", "packet_encoding"));
-            AppendTls(outbound, uri, true, host);
+            AppendTls(outbound, uri, false, host);
             AppendTransport(outbound, uri);
             return outbound;
         }
@@ -229,6 +229,8 @@ namespace TelriVex.Windows
             if (at >= 0)
             {
                 credentials = TryDecodeBase64(body.Substring(0, at));
+                // User info that is not base64 is the plain percent-encoded "method:password".
+                if (credentials == body.Substring(0, at)) credentials = Uri.UnescapeDataString(credentials);
                 endpoint = body.Substring(at + 1);
             }
             else
@@ -356,9 +358,10 @@ namespace TelriVex.Windows
 
         private static string RequireUser(Uri uri, string field)
         {
-            string value = Uri.UnescapeDataString(uri.UserInfo ?? string.Empty);
+            string value = uri.UserInfo ?? string.Empty;
             int colon = value.IndexOf(':');
             if (colon >= 0) value = value.Substring(0, colon);
+            value = Uri.UnescapeDataString(value);
             if (string.IsNullOrWhiteSpace(value)) throw new InvalidOperationException("В ссылке отсутствует " + field + ".");
             return value;
         }
