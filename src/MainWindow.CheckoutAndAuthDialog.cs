@@ -305,7 +305,7 @@ namespace TelriVex.Windows
                 ResizeMode = ResizeMode.NoResize,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Owner = this,
-                Background = MvRequestBackground
+                Background = DialogBackground
             };
             var stack = new StackPanel { Margin = new Thickness(28) };
             var note = new TextBlock
@@ -321,19 +321,19 @@ namespace TelriVex.Windows
             stack.Children.Add(note);
             var input = new TextBox
             {
-                Style = (Style)FindResource("MvTextBox"),
+                Style = (Style)FindResource("DialogTextBox"),
                 MinHeight = 52, FontSize = 17
             };
             stack.Children.Add(input);
             var errorLabel = new TextBlock
             {
-                Foreground = MvRequestText, TextWrapping = TextWrapping.Wrap,
+                Foreground = DialogErrorText, TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0, 10, 0, 0)
             };
             stack.Children.Add(errorLabel);
             var action = new Button
             {
-                Style = (Style)FindResource("MvBlueButton"),
+                Style = (Style)FindResource("DialogBlueButton"),
                 Content = "Начать",
                 Margin = new Thickness(0, 18, 0, 0)
             };

@@ -8,9 +8,6 @@ using System.Windows.Forms;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using UiBrush = System.Windows.Media.Brush;
-using UiButton = System.Windows.Controls.Button;
-using UiMouseEventArgs = System.Windows.Input.MouseEventArgs;
 
 namespace TelriVex.Windows
 {
@@ -74,28 +71,25 @@ namespace TelriVex.Windows
             _pingRefreshRunning = true;
             try
             {
-                try
+                // Pings run on a snapshot; results are written back by Id because the catalog
+                // may have been replaced while measuring, and servers that disappeared are
+                // skipped.
+                var servers = _store.State.Servers.ToArray();
+                var pings = await Task.WhenAll(servers.Select(ServerPingService.MeasureAsync));
+                for (var index = 0; index < servers.Length; index++)
                 {
-                    // Pings run on a snapshot; results are written back by Id because the catalog
-                    // may have been replaced while measuring, and servers that disappeared are
-                    // skipped.
-                    var servers = _store.State.Servers.ToArray();
-                    var pings = await Task.WhenAll(servers.Select(ServerPingService.MeasureAsync));
-                    for (var index = 0; index < servers.Length; index++)
-                    {
-                        var server = servers[index];
-                        var current = _store.State.Servers.FirstOrDefault(item => item.Id == server.Id);
-                        if (current != null) current.PingMs = pings[index];
-                    }
-                    _store.Save();
-                    // Only the default and server screens show latency, so other screens are not
-                    // redrawn.
-                    if (_screen == default(AppScreen) || _screen == AppScreen.Servers) Render();
+                    var server = servers[index];
+                    var current = _store.State.Servers.FirstOrDefault(item => item.Id == server.Id);
+                    if (current != null) current.PingMs = pings[index];
                 }
-                catch (Exception ex)
-                {
-                    LogStore.Write("Не удалось обновить пинги серверов: " + ex.Message);
-                }
+                _store.Save();
+                // Only the home and server screens show latency, so other screens are not
+                // redrawn.
+                if (_screen == AppScreen.Home || _screen == AppScreen.Servers) Render();
+            }
+            catch (Exception ex)
+            {
+                LogStore.Write("Не удалось обновить пинги серверов: " + ex.Message);
             }
             finally
             {

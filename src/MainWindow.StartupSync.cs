@@ -92,7 +92,7 @@ namespace TelriVex.Windows
         {
             SolidColorBrush s = brush as SolidColorBrush;
             // Gradient brushes and null both fail the cast, so they get the fixed fallback color.
-            return (object)s != null ? s.Color.ToString() : "#E2E7F0";
+            return s != null ? s.Color.ToString() : "#E2E7F0";
         }
 
         private void OnTrayOpenRequested()

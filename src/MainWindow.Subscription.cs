@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
 
@@ -13,27 +12,27 @@ namespace TelriVex.Windows
         /// </summary>
         private async void PollPendingPaymentAsync()
         {
-            if (this._previewMode || this._paymentPollingRunning || string.IsNullOrWhiteSpace(this._store.Token) || string.IsNullOrWhiteSpace(this._store.State.PendingPaymentOrderId))
+            if (_previewMode || _paymentPollingRunning || string.IsNullOrWhiteSpace(_store.Token) || string.IsNullOrWhiteSpace(_store.State.PendingPaymentOrderId))
             {
                 return;
             }
-            this._paymentPollingRunning = true;
+            _paymentPollingRunning = true;
             // The order and plan are copied so that a later payment that replaces the pending one
             // does not change this loop.
-            string orderId = this._store.State.PendingPaymentOrderId;
-            string planId = this._store.State.PendingPaymentPlanId;
+            string orderId = _store.State.PendingPaymentOrderId;
+            string planId = _store.State.PendingPaymentPlanId;
             try
             {
-                for (int attempt = 0; attempt < 90 && !this._exitRequested; attempt++)
+                for (int attempt = 0; attempt < 90 && !_exitRequested; attempt++)
                 {
                     PaymentResult payment = null;
                     try
                     {
-                        payment = await this._api.GetPaymentAsync(this._store.Token, orderId);
+                        payment = await _api.GetPaymentAsync(_store.Token, orderId);
                     }
-                    catch (Exception b)
+                    catch (Exception ex)
                     {
-                        LogStore.Write("Не удалось проверить платёж " + orderId + ": " + b.Message);
+                        LogStore.Write("Не удалось проверить платёж " + orderId + ": " + ex.Message);
                     }
                     // A failed request counts as an attempt and waits like a pending status, so
                     // network errors cannot spin the loop.
@@ -42,16 +41,16 @@ namespace TelriVex.Windows
                         await Task.Delay(2000);
                         continue;
                     }
-                    if (this._exitRequested)
+                    if (_exitRequested)
                     {
                         return;
                     }
-                    if (MainWindow.PaymentSucceeded(payment.Status))
+                    if (PaymentSucceeded(payment.Status))
                     {
                         bool refreshed = true;
                         try
                         {
-                            await this.RefreshAccountAsync();
+                            await RefreshAccountAsync();
                         }
                         catch (Exception e)
                         {
@@ -67,7 +66,7 @@ namespace TelriVex.Windows
                         }
                         // A traffic pack needs only an active subscription; a plan also needs a
                         // current plan id in the profile.
-                        bool activated = MainWindow.IsTrafficPayment(planId) ? this._store.State.User.SubscriptionActive : this._store.State.User.SubscriptionActive && !string.IsNullOrWhiteSpace(this._store.State.User.CurrentPlanId);
+                        bool activated = IsTrafficPayment(planId) ? _store.State.User.SubscriptionActive : _store.State.User.SubscriptionActive && !string.IsNullOrWhiteSpace(_store.State.User.CurrentPlanId);
                         if (!activated)
                         {
                             LogStore.Write("Платёж подтверждён, но тариф ещё не записан в профиль: " + orderId);
@@ -76,22 +75,22 @@ namespace TelriVex.Windows
                         }
                         // The result is recorded before the pending order is cleared, so the
                         // outcome is kept even if clearing ends the retries.
-                        this._store.RecordPayment(orderId, planId, "SUCCESS");
-                        this.ClearPendingPayment(orderId);
-                        this._screen = (MainWindow.IsTrafficPayment(planId) ? AppScreen.Traffic : AppScreen.Subscription);
-                        this._notice = (MainWindow.IsTrafficPayment(planId) ? "Оплата прошла успешно. Пакет трафика активирован." : "Оплата прошла успешно. Подписка активирована.");
-                        this.BuildShell();
-                        this.Render();
+                        _store.RecordPayment(orderId, planId, "SUCCESS");
+                        ClearPendingPayment(orderId);
+                        _screen = IsTrafficPayment(planId) ? AppScreen.Traffic : AppScreen.Subscription;
+                        _notice = IsTrafficPayment(planId) ? "Оплата прошла успешно. Пакет трафика активирован." : "Оплата прошла успешно. Подписка активирована.";
+                        BuildShell();
+                        Render();
                         return;
                     }
-                    if (MainWindow.PaymentCanceled(payment.Status))
+                    if (PaymentCanceled(payment.Status))
                     {
-                        this._store.RecordPayment(orderId, planId, payment.Status);
-                        this.ClearPendingPayment(orderId);
-                        this._screen = (MainWindow.IsTrafficPayment(planId) ? AppScreen.Traffic : AppScreen.Subscription);
-                        this._notice = "Платёж отменён или не завершён.";
-                        this.BuildShell();
-                        this.Render();
+                        _store.RecordPayment(orderId, planId, payment.Status);
+                        ClearPendingPayment(orderId);
+                        _screen = IsTrafficPayment(planId) ? AppScreen.Traffic : AppScreen.Subscription;
+                        _notice = "Платёж отменён или не завершён.";
+                        BuildShell();
+                        Render();
                         return;
                     }
                     await Task.Delay(2000);
@@ -99,54 +98,54 @@ namespace TelriVex.Windows
             }
             finally
             {
-                this._paymentPollingRunning = false;
+                _paymentPollingRunning = false;
             }
         }
 
         private async Task RestorePurchasesAsync()
         {
-            this._loading = true;
-            this._notice = "Проверяем оплату в платёжной системе...";
-            this.Render();
+            _loading = true;
+            _notice = "Проверяем оплату в платёжной системе...";
+            Render();
             try
             {
-                PurchaseRestoreResult result = await this.RestorePurchasesCoreAsync();
-                this._screen = AppScreen.Subscription;
+                PurchaseRestoreResult result = await RestorePurchasesCoreAsync();
+                _screen = AppScreen.Subscription;
                 // An active subscription takes priority over a pending sync flag when the notice
                 // is chosen.
                 if (result.User != null && result.User.SubscriptionActive)
                 {
-                    this._notice = "Покупка восстановлена. Подписка активна.";
+                    _notice = "Покупка восстановлена. Подписка активна.";
                 }
                 else if (result.PaymentSyncPending)
                 {
-                    this._notice = "Оплата найдена, но платёжная система пока недоступна. Проверка продолжится автоматически.";
+                    _notice = "Оплата найдена, но платёжная система пока недоступна. Проверка продолжится автоматически.";
                 }
                 else
                 {
-                    this._notice = "Подтверждённая покупка для этого устройства пока не найдена.";
+                    _notice = "Подтверждённая покупка для этого устройства пока не найдена.";
                 }
             }
-            catch (Exception b)
+            catch (Exception ex)
             {
-                this._notice = "Не удалось восстановить покупку: " + b.Message;
+                _notice = "Не удалось восстановить покупку: " + ex.Message;
             }
             finally
             {
-                this._loading = false;
-                this.BuildShell();
-                this.Render();
+                _loading = false;
+                BuildShell();
+                Render();
             }
         }
 
         private async Task<PurchaseRestoreResult> RestorePurchasesCoreAsync()
         {
-            PurchaseRestoreResult result = await this._api.RestorePurchasesAsync(this._store.Token);
+            PurchaseRestoreResult result = await _api.RestorePurchasesAsync(_store.Token);
             if (result.User != null)
             {
                 // Traffic is merged into the returned profile before it is stored.
-                this.MergeAccountTraffic(result.User);
-                this._store.UpdateUser(result.User);
+                MergeAccountTraffic(result.User);
+                _store.UpdateUser(result.User);
             }
             return result;
         }
@@ -157,12 +156,12 @@ namespace TelriVex.Windows
         /// </summary>
         private async void PaySelectedTrafficPlan()
         {
-            await this.CreatePaymentAsync(this._selectedTrafficPlanId);
+            await CreatePaymentAsync(_selectedTrafficPlanId);
         }
 
         private async void PaySelectedTrafficPlanWithBonus()
         {
-            await this.PayWithBonusAsync(this._selectedTrafficPlanId);
+            await PayWithBonusAsync(_selectedTrafficPlanId);
         }
     }
 }

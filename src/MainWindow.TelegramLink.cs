@@ -13,28 +13,28 @@ namespace TelriVex.Windows
         /// </summary>
         private async Task LinkTelegramAsync()
         {
-            if (this._telegramLinkBusy || this._previewMode)
+            if (_telegramLinkBusy || _previewMode)
             {
                 return;
             }
             // A stored pending token means a link was started earlier, so it is checked again
             // instead of creating a second one.
-            if (!string.IsNullOrWhiteSpace(this._store.State.PendingTelegramLinkToken))
+            if (!string.IsNullOrWhiteSpace(_store.State.PendingTelegramLinkToken))
             {
-                this.CheckTelegramLinkAsync(true);
+                CheckTelegramLinkAsync(true);
                 return;
             }
-            if (this._store.State.User.TelegramId > 0L)
+            if (_store.State.User.TelegramId > 0)
             {
-                MainWindow.OpenUrl("https://t.me/example_vpn_bot");
+                OpenUrl("https://t.me/example_vpn_bot");
                 return;
             }
-            this._telegramLinkBusy = true;
+            _telegramLinkBusy = true;
             try
             {
                 // An empty link token asks the server to create a new link; a non-empty one checks
                 // an existing link.
-                AccountLinkResult link = await this._api.TelegramLinkAsync(this._store.Token, "");
+                AccountLinkResult link = await _api.TelegramLinkAsync(_store.Token, "");
                 // Only a 32-character lowercase hex token is accepted, since it is saved and put
                 // straight into the bot start URL.
                 if (link.Token == null || !Regex.IsMatch(link.Token, "^[0-9a-f]{32}$"))
@@ -43,19 +43,19 @@ namespace TelriVex.Windows
                 }
                 // The token is saved before the bot opens, so the pending link survives a restart
                 // and can be checked later.
-                this._store.State.PendingTelegramLinkToken = link.Token;
-                this._store.Save();
-                MainWindow.OpenUrl("https://t.me/example_vpn_bot?start=link_" + link.Token);
-                this._notice = "Подтвердите Telegram в боте, затем вернитесь в приложение.";
+                _store.State.PendingTelegramLinkToken = link.Token;
+                _store.Save();
+                OpenUrl("https://t.me/example_vpn_bot?start=link_" + link.Token);
+                _notice = "Подтвердите Telegram в боте, затем вернитесь в приложение.";
             }
             catch (Exception e)
             {
-                this._notice = e.Message;
+                _notice = e.Message;
             }
             finally
             {
-                this._telegramLinkBusy = false;
-                this.Render();
+                _telegramLinkBusy = false;
+                Render();
             }
         }
     }

@@ -1,6 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
-using System.Web.Script.Serialization;
 using System.Windows;
 
 namespace TelriVex.Windows
@@ -12,12 +10,12 @@ namespace TelriVex.Windows
         /// </summary>
         private async void CheckUpdatesInBackground()
         {
-            await this.CheckUpdatesAsync();
+            await CheckUpdatesAsync();
         }
 
         private async void LogoutInBackground()
         {
-            await this.LogoutAsync();
+            await LogoutAsync();
         }
     }
 }
