@@ -36,7 +36,7 @@ namespace TelriVex.Windows
             }catch(Exception ex){LogStore.Write("Не удалось сверить пробный период: "+ex.Message);return false;}
         }
 
-        async System.Threading.Tasks.Task SelectPlanAsync(string planId)
+        async Task SelectPlanAsync(string planId)
         {
             try
             {

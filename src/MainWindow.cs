@@ -29,26 +29,26 @@ namespace TelriVex.Windows
         /// switch on SubscriptionActive. Background and border colours also switch on DarkTheme,
         /// which gives four colour pairs.
         /// </summary>
-        private System.Windows.Controls.Border SubscriptionStatusCard()
+        private Border SubscriptionStatusCard()
         {
             var user = _store.State.User;
             var active = user.SubscriptionActive;
             var planName = SubscriptionPlanName(user.CurrentPlanId);
-            var grid = new System.Windows.Controls.Grid();
-            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(52) });
-            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
+            var grid = new Grid();
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(52) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             var icon = AssetImage(active ? "subscription_active.png" : "subscription_inactive.png", 52, 52);
             grid.Children.Add(icon);
-            var text = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(12, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            var text = new StackPanel { Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
             text.Children.Add(Label(active ? "Подписка активна" : "Подписка неактивна", 17, Brush(active ? "#0F7741" : "#434E5E"), FontWeights.Bold));
             if (active)
             {
                 // When the subscription is active but the plan name resolves to blank, a
                 // placeholder line is shown instead of an empty "Тариф: " label.
-                text.Children.Add(Label(String.IsNullOrWhiteSpace(planName) ? "Тариф обновляется..." : "Тариф: " + planName, 13, PrimaryText, FontWeights.Bold, null, new System.Windows.Thickness(0, 2, 0, 0)));
+                text.Children.Add(Label(string.IsNullOrWhiteSpace(planName) ? "Тариф обновляется..." : "Тариф: " + planName, 13, PrimaryText, FontWeights.Bold, null, new Thickness(0, 2, 0, 0)));
             }
-            text.Children.Add(Label(active ? "Действует до " + FormatDate(user.SubscriptionUntil) : "Выберите тариф и подключитесь", 12, MutedText, FontWeights.Normal, null, new System.Windows.Thickness(0, 2, 0, 0)));
-            text.Children.Add(Label("Бонусный баланс: " + user.BonusBalanceRUB + " ₽", 12, Brush("#0868FF"), FontWeights.Bold, null, new System.Windows.Thickness(0, 4, 0, 0)));
+            text.Children.Add(Label(active ? "Действует до " + FormatDate(user.SubscriptionUntil) : "Выберите тариф и подключитесь", 12, MutedText, FontWeights.Normal, null, new Thickness(0, 2, 0, 0)));
+            text.Children.Add(Label("Бонусный баланс: " + user.BonusBalanceRUB + " ₽", 12, Brush("#0868FF"), FontWeights.Bold, null, new Thickness(0, 4, 0, 0)));
             // The reserved line appears only for a positive amount. PayWithBonusAsync sets this
             // amount to the bonus part of a pending mixed order.
             if (user.BonusReservedRUB > 0)
@@ -66,19 +66,19 @@ namespace TelriVex.Windows
             grid.Children.Add(text);
             // Grid.Column is an attached property, so it can be set after the element is added to
             // Children.
-            System.Windows.Controls.Grid.SetColumn(text, 1);
-            var outer = new System.Windows.Controls.StackPanel();
+            Grid.SetColumn(text, 1);
+            var outer = new StackPanel();
             outer.Children.Add(grid);
-            var actions = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2, Margin = new System.Windows.Thickness(0, 12, 0, 0) };
-            var account = StyledButton(Label("Личный кабинет", 11, Brush("#0868FF"), FontWeights.Bold, null, null, System.Windows.TextAlignment.Center), SurfaceBackground, BorderColor, new System.Windows.Thickness(8), 8);
-            account.Margin = new System.Windows.Thickness(0, 0, 5, 0);
+            var actions = new UniformGrid { Columns = 2, Margin = new Thickness(0, 12, 0, 0) };
+            var account = StyledButton(Label("Личный кабинет", 11, Brush("#0868FF"), FontWeights.Bold, null, null, TextAlignment.Center), SurfaceBackground, BorderColor, new Thickness(8), 8);
+            account.Margin = new Thickness(0, 0, 5, 0);
             account.MinHeight = 40;
             // The button itself is passed as the menu's placement target, so the account menu
             // opens directly below it.
             account.Click += (_, __) => ShowAccountActions(account);
             actions.Children.Add(account);
-            var referral = StyledButton(Label("Пригласить друга", 11, Brush("#0868FF"), FontWeights.Bold, null, null, System.Windows.TextAlignment.Center), SurfaceBackground, BorderColor, new System.Windows.Thickness(8), 8);
-            referral.Margin = new System.Windows.Thickness(5, 0, 0, 0);
+            var referral = StyledButton(Label("Пригласить друга", 11, Brush("#0868FF"), FontWeights.Bold, null, null, TextAlignment.Center), SurfaceBackground, BorderColor, new Thickness(8), 8);
+            referral.Margin = new Thickness(5, 0, 0, 0);
             referral.MinHeight = 40;
             // The handler captures the user object read when the card was built. If the state's
             // User is replaced later, the link copied is still the one from that snapshot until
@@ -86,13 +86,13 @@ namespace TelriVex.Windows
             referral.Click += (_, __) => CopyReferralLink(user.ReferralLink);
             actions.Children.Add(referral);
             outer.Children.Add(actions);
-            return new System.Windows.Controls.Border
+            return new Border
             {
                 Background = Brush(active ? (_store.State.DarkTheme ? "#193D2B" : "#EBF9F0") : (_store.State.DarkTheme ? "#222B3C" : "#F2F5F8")),
                 BorderBrush = Brush(active ? (_store.State.DarkTheme ? "#2D6949" : "#BEE7CC") : (_store.State.DarkTheme ? "#3B465C" : "#D8DFE8")),
-                BorderThickness = new System.Windows.Thickness(1),
+                BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(10),
-                Padding = new System.Windows.Thickness(15, 13, 13, 13),
+                Padding = new Thickness(15, 13, 13, 13),
                 Effect = CardShadow(),
                 Child = outer
             };
@@ -102,20 +102,20 @@ namespace TelriVex.Windows
         /// Builds a fresh context menu on each click, anchored below the given button, and opens it
         /// by setting IsOpen. Headers reflect the state at the moment the menu opens.
         /// </summary>
-        private void ShowAccountActions(System.Windows.Controls.Button target)
+        private void ShowAccountActions(Button target)
         {
             var user = _store.State.User;
-            var menu = new System.Windows.Controls.ContextMenu { PlacementTarget = target, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
-            var email = new System.Windows.Controls.MenuItem { Header = String.IsNullOrWhiteSpace(user.Email) ? "Привязать электронную почту" : "Почта: " + user.Email };
+            var menu = new ContextMenu { PlacementTarget = target, Placement = PlacementMode.Bottom };
+            var email = new MenuItem { Header = string.IsNullOrWhiteSpace(user.Email) ? "Привязать электронную почту" : "Почта: " + user.Email };
             email.Click += (_, __) => OpenUnifiedAuth("email");
             menu.Items.Add(email);
             // Three-way header. A linked account (TelegramId > 0) shows "@username", or the
             // numeric id when the username is blank. An unlinked account shows "link" when no
             // token is pending, and "check link" once a link token is stored.
-            var telegram = new System.Windows.Controls.MenuItem { Header = user.TelegramId > 0 ? "Telegram: " + (String.IsNullOrWhiteSpace(user.TelegramUsername) ? user.TelegramId.ToString() : "@" + user.TelegramUsername) : (String.IsNullOrWhiteSpace(_store.State.PendingTelegramLinkToken) ? "Привязать Telegram" : "Проверить привязку Telegram") };
+            var telegram = new MenuItem { Header = user.TelegramId > 0 ? "Telegram: " + (string.IsNullOrWhiteSpace(user.TelegramUsername) ? user.TelegramId.ToString() : "@" + user.TelegramUsername) : (string.IsNullOrWhiteSpace(_store.State.PendingTelegramLinkToken) ? "Привязать Telegram" : "Проверить привязку Telegram") };
             telegram.Click += async (_, __) => await BeginTelegramLinkAsync();
             menu.Items.Add(telegram);
-            var cabinet = new System.Windows.Controls.MenuItem { Header = "Открыть кабинет на сайте" };
+            var cabinet = new MenuItem { Header = "Открыть кабинет на сайте" };
             cabinet.Click += (_, __) => OpenUrl("https://vpn-service.example/account");
             menu.Items.Add(cabinet);
             menu.IsOpen = true;
@@ -125,33 +125,33 @@ namespace TelriVex.Windows
         /// Builds one clickable card per tariff family. The text, colours and feature values all
         /// come from the family key, and the picture is looked up as "tariff_" + family + ".png".
         /// </summary>
-        private System.Windows.Controls.Border PlanFamilyCard(string family)
+        private Border PlanFamilyCard(string family)
         {
             var accent = PlanAccent(family);
-            var cardContent = new System.Windows.Controls.StackPanel();
-            var row = new System.Windows.Controls.Grid();
-            row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-            row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(76) });
-            var text = new System.Windows.Controls.StackPanel();
+            var cardContent = new StackPanel();
+            var row = new Grid();
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(76) });
+            var text = new StackPanel();
             text.Children.Add(Label(PlanName(family), 21, Brush(accent), FontWeights.Bold));
-            text.Children.Add(Label(PlanDescription(family), 13, PrimaryText, FontWeights.Normal, null, new System.Windows.Thickness(0, 6, 4, 0)));
+            text.Children.Add(Label(PlanDescription(family), 13, PrimaryText, FontWeights.Normal, null, new Thickness(0, 6, 4, 0)));
             row.Children.Add(text);
             var image = AssetImage("tariff_" + family + ".png", 76, 76);
-            System.Windows.Controls.Grid.SetColumn(image, 1);
+            Grid.SetColumn(image, 1);
             row.Children.Add(image);
             cardContent.Children.Add(row);
             cardContent.Children.Add(PlanFeature("icon_traffic.png", PlanTraffic(family), "Доступный трафик", false));
             cardContent.Children.Add(PlanFeature("icon_speed.png", PlanSpeed(family), "Скорость соединения", true));
-            var card = new System.Windows.Controls.Border
+            var card = new Border
             {
                 Background = Brush(PlanFill(family)),
                 BorderBrush = Brush(PlanBorder(family)),
-                BorderThickness = new System.Windows.Thickness(1),
+                BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(10),
-                Padding = new System.Windows.Thickness(15, 14, 13, 13),
-                Margin = new System.Windows.Thickness(0, 12, 0, 0),
+                Padding = new Thickness(15, 14, 13, 13),
+                Margin = new Thickness(0, 12, 0, 0),
                 Effect = CardShadow(),
-                Cursor = System.Windows.Input.Cursors.Hand,
+                Cursor = Cursors.Hand,
                 Child = cardContent
             };
             // Clicking keeps the current plan id if it already belongs to this family; otherwise
@@ -176,26 +176,26 @@ namespace TelriVex.Windows
         /// column. When arrow is false the third column has zero width, so the text spans the rest
         /// of the row.
         /// </summary>
-        private System.Windows.UIElement PlanFeature(string imageName, string title, string subtitle, bool arrow)
+        private UIElement PlanFeature(string imageName, string title, string subtitle, bool arrow)
         {
-            var grid = new System.Windows.Controls.Grid { Margin = new System.Windows.Thickness(0, 8, 0, 0) };
-            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(28) });
-            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = arrow ? new System.Windows.GridLength(24) : new System.Windows.GridLength(0) });
+            var grid = new Grid { Margin = new Thickness(0, 8, 0, 0) };
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(28) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = arrow ? new GridLength(24) : new GridLength(0) });
             grid.Children.Add(AssetImage(imageName, 26, 26));
-            var textPanel = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(9, 0, 0, 0) };
+            var textPanel = new StackPanel { Margin = new Thickness(9, 0, 0, 0) };
             textPanel.Children.Add(Label(title, 14, PrimaryText, FontWeights.Bold));
             textPanel.Children.Add(Label(subtitle, 11, MutedText, FontWeights.Normal));
-            System.Windows.Controls.Grid.SetColumn(textPanel, 1);
+            Grid.SetColumn(textPanel, 1);
             grid.Children.Add(textPanel);
             if (arrow)
             {
                 var chevron = MobileVisuals.Chevron(MutedText);
                 // The values are written as doubles (20d) because WidthProperty and HeightProperty
                 // are double-typed. SetValue with a boxed int would be rejected.
-                chevron.SetValue(System.Windows.FrameworkElement.WidthProperty, 20d);
-                chevron.SetValue(System.Windows.FrameworkElement.HeightProperty, 20d);
-                System.Windows.Controls.Grid.SetColumn(chevron, 2);
+                chevron.SetValue(FrameworkElement.WidthProperty, 20d);
+                chevron.SetValue(FrameworkElement.HeightProperty, 20d);
+                Grid.SetColumn(chevron, 2);
                 grid.Children.Add(chevron);
             }
             return grid;
@@ -206,17 +206,17 @@ namespace TelriVex.Windows
         /// active. Otherwise the content is dimmed to 0.56 opacity and the button is disabled and
         /// faded. StartTrialAsync checks both conditions again on its own.
         /// </summary>
-        private System.Windows.Controls.Border TrialCard()
+        private Border TrialCard()
         {
             var used = _store.State.User.TrialUsed;
             var available = !used && !_store.State.User.SubscriptionActive;
-            var content = new System.Windows.Controls.StackPanel { Opacity = available ? 1 : 0.56 };
-            var top = new System.Windows.Controls.Grid();
-            top.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-            top.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = System.Windows.GridLength.Auto });
+            var content = new StackPanel { Opacity = available ? 1 : 0.56 };
+            var top = new Grid();
+            top.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            top.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             top.Children.Add(Label("Пробный период", 18, PrimaryText, FontWeights.Bold));
             var badge = Badge("3 дня", "#EBF3FF", "#1867FF");
-            System.Windows.Controls.Grid.SetColumn(badge, 1);
+            Grid.SetColumn(badge, 1);
             top.Children.Add(badge);
             content.Children.Add(top);
             content.Children.Add(PlanFeature("icon_traffic.png", "5 ГБ трафика", String.Empty, false));
@@ -233,7 +233,7 @@ namespace TelriVex.Windows
             action.Opacity = available ? 1 : 0.65;
             action.Click += async (_, __) => await StartTrialAsync();
             content.Children.Add(action);
-            return new System.Windows.Controls.Border
+            return new Border
             {
                 Background = Brush(_store.State.DarkTheme ? "#182743" : "#F1F7FF"),
                 BorderBrush = Brush("#BBD2FF"),
@@ -251,7 +251,7 @@ namespace TelriVex.Windows
         /// with the family prefix, then adds the pay button and, when a bonus balance exists, a
         /// bonus button. The pay button is disabled when PaymentsEnabled is false.
         /// </summary>
-        private System.Windows.UIElement PlanDetailsScreen()
+        private UIElement PlanDetailsScreen()
         {
             var panel = ScreenBody();
             panel.Children.Add(PlanHeader());
@@ -293,35 +293,35 @@ namespace TelriVex.Windows
             return Scroll(panel);
         }
 
-        private System.Windows.UIElement PlanHeader()
+        private UIElement PlanHeader()
         {
             // Equal 48-pixel side columns keep the title centred. Only the left column holds a
             // control, the back button to the subscription screen.
-            var grid = new System.Windows.Controls.Grid { Height = 54 };
-            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(48) });
-            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(48) });
+            var grid = new Grid { Height = 54 };
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(48) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(48) });
             var back = IconButton(MobileVisuals.BackIcon(PrimaryText));
             back.Click += (_, __) => SwitchScreen(AppScreen.Subscription);
             grid.Children.Add(back);
-            var title = new System.Windows.Controls.TextBlock { Text = "Тариф " + PlanName(_selectedFamily), FontSize = 18, FontWeight = FontWeights.Bold, Foreground = PrimaryText, TextAlignment = System.Windows.TextAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
-            System.Windows.Controls.Grid.SetColumn(title, 1);
+            var title = new TextBlock { Text = "Тариф " + PlanName(_selectedFamily), FontSize = 18, FontWeight = FontWeights.Bold, Foreground = PrimaryText, TextAlignment = TextAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+            Grid.SetColumn(title, 1);
             grid.Children.Add(title);
             return grid;
         }
 
-        private System.Windows.Controls.Border PlanSummaryCard()
+        private Border PlanSummaryCard()
         {
-            var stack = new System.Windows.Controls.StackPanel();
+            var stack = new StackPanel();
             // The negative margins stretch the tinted strip 15 pixels past each side and 13 pixels
             // past the top of its slot, so the tint spans the card's edge.
-            var top = new System.Windows.Controls.Grid { Background = Brush(PlanFill(_selectedFamily)), Margin = new System.Windows.Thickness(-15, -13, -15, 0) };
-            top.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-            top.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(62) });
-            top.Children.Add(Label(PlanDescription(_selectedFamily), 13, PrimaryText, FontWeights.Bold, null, new System.Windows.Thickness(15, 13, 6, 13)));
+            var top = new Grid { Background = Brush(PlanFill(_selectedFamily)), Margin = new Thickness(-15, -13, -15, 0) };
+            top.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            top.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(62) });
+            top.Children.Add(Label(PlanDescription(_selectedFamily), 13, PrimaryText, FontWeights.Bold, null, new Thickness(15, 13, 6, 13)));
             var image = AssetImage("tariff_" + _selectedFamily + ".png", 60, 60);
-            image.Margin = new System.Windows.Thickness(0, 6, 6, 6);
-            System.Windows.Controls.Grid.SetColumn(image, 1);
+            image.Margin = new Thickness(0, 6, 6, 6);
+            Grid.SetColumn(image, 1);
             top.Children.Add(image);
             stack.Children.Add(top);
             stack.Children.Add(SummaryRow("Доступный трафик", PlanTraffic(_selectedFamily)));
@@ -334,14 +334,14 @@ namespace TelriVex.Windows
         /// The value is painted in the selected family's accent colour, so summary rows always
         /// follow _selectedFamily and not the plan they sit beside.
         /// </summary>
-        private System.Windows.UIElement SummaryRow(string title, string value)
+        private UIElement SummaryRow(string title, string value)
         {
-            var row = new System.Windows.Controls.Grid { Margin = new System.Windows.Thickness(0, 10, 0, 10) };
-            row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-            row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = System.Windows.GridLength.Auto });
+            var row = new Grid { Margin = new Thickness(0, 10, 0, 10) };
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             row.Children.Add(Label(title, 12, PrimaryText, FontWeights.Normal));
             var valueLabel = Label(value, 12, Brush(PlanAccent(_selectedFamily)), FontWeights.Bold);
-            System.Windows.Controls.Grid.SetColumn(valueLabel, 1);
+            Grid.SetColumn(valueLabel, 1);
             row.Children.Add(valueLabel);
             return row;
         }
@@ -350,31 +350,31 @@ namespace TelriVex.Windows
         /// Builds one selectable term row. It is marked selected when its id equals
         /// _selectedPlanId, which gives it a filled radio glyph and an accent-coloured border.
         /// </summary>
-        private System.Windows.Controls.Border PlanPeriodRow(SubscriptionPlan plan)
+        private Border PlanPeriodRow(SubscriptionPlan plan)
         {
             var selected = plan.Id == _selectedPlanId;
             var accent = PlanAccent(_selectedFamily);
-            var grid = new System.Windows.Controls.Grid();
-            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(25) });
-            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = System.Windows.GridLength.Auto });
+            var grid = new Grid();
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(25) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             grid.Children.Add(RadioGlyph(selected, accent));
-            var period = Label(plan.Period, 14, PrimaryText, FontWeights.Normal, null, new System.Windows.Thickness(9, 1, 0, 0));
-            System.Windows.Controls.Grid.SetColumn(period, 1);
+            var period = Label(plan.Period, 14, PrimaryText, FontWeights.Normal, null, new Thickness(9, 1, 0, 0));
+            Grid.SetColumn(period, 1);
             grid.Children.Add(period);
             var price = Label(plan.Price, 14, PrimaryText, FontWeights.Bold);
-            System.Windows.Controls.Grid.SetColumn(price, 2);
+            Grid.SetColumn(price, 2);
             grid.Children.Add(price);
-            var card = new System.Windows.Controls.Border
+            var card = new Border
             {
                 Background = CardBackground,
                 BorderBrush = Brush(selected ? accent : ColorString(BorderColor)),
-                BorderThickness = new System.Windows.Thickness(1),
-                CornerRadius = new System.Windows.CornerRadius(9),
-                Padding = new System.Windows.Thickness(13, 11, 13, 11),
-                Margin = new System.Windows.Thickness(0, 9, 0, 0),
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(9),
+                Padding = new Thickness(13, 11, 13, 11),
+                Margin = new Thickness(0, 9, 0, 0),
                 Effect = CardShadow(),
-                Cursor = System.Windows.Input.Cursors.Hand,
+                Cursor = Cursors.Hand,
                 Child = grid
             };
             // Clicking only changes the selection and calls Render. The radio glyphs and borders

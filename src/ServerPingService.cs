@@ -1,4 +1,3 @@
-using TelriVex.Windows;
 using System;
 using System.Diagnostics;
 using System.Net.Sockets;
