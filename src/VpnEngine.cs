@@ -64,13 +64,10 @@ namespace TelriVex.Windows
             {
                 try
                 {
-                    try
-                    {
-                        VpnServiceResponse response = Send(new VpnServiceRequest { Command = "status" }, 1200);
-                        Apply(response);
-                    }
-                    catch { }
+                    VpnServiceResponse response = Send(new VpnServiceRequest { Command = "status" }, 1200);
+                    Apply(response);
                 }
+                catch { }
                 finally { Interlocked.Exchange(ref _refreshInProgress, 0); }
             });
         }
